@@ -81,7 +81,7 @@ static class Baslat
                 KaliciSonuc s = KaliciDenetle(dir, ad);
                 // Command-line form: the package index is read from the parent of the given
                 // folder, and the package cache file is the given path plus ".paket".
-                PaketDenetle(Path.GetDirectoryName(Path.GetFullPath(dir).TrimEnd('\\')), ad + ".paket", s);
+                PaketDenetle(Path.GetDirectoryName(Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar)), ad + ".paket", s);
                 File.WriteAllText(args[++i], s.ToString(), Encoding.UTF8);
                 return;
             }
@@ -378,7 +378,7 @@ static class Baslat
                 // Only the last 200000 bytes are read. The first line may be partial, and the
                 // shared mode lets the running game keep writing.
                 if (fs.Length > 200000) fs.Seek(-200000, SeekOrigin.End);
-                tum = r.ReadToEnd().Replace("\r", "").Split('\n');
+                tum = r.ReadToEnd().Replace("\r", "").TrimEnd('\n').Split('\n');
             }
             int bas = Math.Max(0, tum.Length - satir);
             string cikti = string.Join("\n", tum, bas, tum.Length - bas);
@@ -684,7 +684,7 @@ static class Baslat
         return true;
     }
 
-    static void SilDene(string dir, bool zorunlu)
+    public static void SilDene(string dir, bool zorunlu)
     {
         // Up to 8 attempts, waiting 0.5 s times the attempt number. Only a required delete
         // rethrows after the last one.
@@ -944,8 +944,9 @@ static class Baslat
         lock (kaliciKilit) { try {
         // Returns before Ms is set, so a missing folder reports 0 ms.
         if (!Directory.Exists(dir)) { s.Atlandi = "klasor yok"; return s; }
-        // The trailing backslash makes Substring(tam.Length) yield a path relative to the folder.
-        string tam = Path.GetFullPath(dir).TrimEnd('\\') + "\\";
+        // The trailing separator (a backslash on Windows) makes Substring(tam.Length) yield a path
+        // relative to the folder.
+        string tam = Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         // Her açılışta on binlerce dosya için tekrar MD5 denemektense ad+boyut+değişme zamanı
         // aynıysa içerik aynıdır; MD5 yalnız bu üçlü değişince hesaplanır.
         Dictionary<string, string> onbellek = new Dictionary<string, string>();

@@ -12,7 +12,8 @@ fi
 u=uretilen g=www/client/guncelleme
 mkdir -p $u/paket/DradeNex/"Adobe AIR/Versions/1.0"
 if [ ! -f $u/sunucu.crt ]; then
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=launcher-host.example" \
+  # A subject of its own for each certificate, so that Mono finds no older stand-in certificate in its place.
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/O=DradeNex stand-in $(od -An -tx8 -N8 /dev/urandom | tr -d ' ')/CN=launcher-host.example" \
     -addext "subjectAltName=DNS:launcher-host.example,DNS:oyun.example" -keyout $u/sunucu.key -out $u/sunucu.crt 2>/dev/null
 fi
 if ! cmp -s $u/sunucu.crt /usr/local/share/ca-certificates/dradenex-stand-in.crt; then

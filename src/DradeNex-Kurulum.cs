@@ -99,7 +99,7 @@ sealed class AnaPencere : Form
         string s = Baslat.SonSurum();
         Ui(delegate
         {
-            haberler = h; eksikler = ek; kurulu = s; toplam = 0; mesgul = false; hazir = Baslat.SonSurumExe() != null; tekrarDene = !hazir;
+            haberler = h; eksikler = ek; kurulu = s; toplam = 0; mesgul = false; hazir = s != null; tekrarDene = !hazir;
             durum = hata == null ? "Hazır — sürüm " + s : hazir ? "Güncellenemedi (" + hata + "), kurulu sürüm " + s + " ile oynayabilirsin" : "Olmadı: " + hata;
             Invalidate();
             if (oyna && hazir) Oyna();
@@ -137,14 +137,11 @@ sealed class AnaPencere : Form
         if (eksik != null) { Yardim("Oyun dosyası eksik: " + eksik + ". Antivirüs programın onu silmiş ya da karantinaya almış olabilir."); return; }
         if (exe == null) return;
         Process p;
-        try
-        {
-            ProcessStartInfo bilgi = new ProcessStartInfo(exe); bilgi.WorkingDirectory = Path.GetDirectoryName(exe); bilgi.UseShellExecute = false;
-            p = Process.Start(bilgi);
-        }
+        ProcessStartInfo bilgi = new ProcessStartInfo(exe); bilgi.WorkingDirectory = Path.GetDirectoryName(exe); bilgi.UseShellExecute = false;
+        try { p = Process.Start(bilgi); }
         catch (Exception e) { Baslat.Log("oyun baslatilamadi: " + e.Message); Yardim("Oyun başlatılamadı: " + e.Message); return; }
         DateTime basladi = DateTime.Now;
-        Baslat.Log("oyun baslatildi: " + Baslat.SonSurum());
+        Baslat.Log("oyun baslatildi: " + Path.GetFileName(bilgi.WorkingDirectory));
         oyunAcik = true; durum = "Oyun açık — sürüm " + kurulu; Invalidate();
         Thread t = new Thread(delegate()
         {

@@ -29,6 +29,8 @@ sealed class AnaPencere : Form
 {
     static readonly Color Zemin = Color.FromArgb(24, 19, 16), Kart = Color.FromArgb(38, 30, 25), Cizgi = Color.FromArgb(80, 62, 48),
         Altin = Color.FromArgb(232, 180, 90), Koz = Color.FromArgb(214, 90, 38), Yazi = Color.FromArgb(236, 227, 216), Soluk = Color.FromArgb(168, 153, 138);
+    // Ciz saniyede otuz kez çalışır; yazı tipleri bir kez yapılır.
+    static readonly Font Buyuk = new Font("Segoe UI Semibold", 34f), Orta = new Font("Segoe UI Semibold", 12f), Kucuk = new Font("Segoe UI", 9.5f), DugmeYazi = new Font("Segoe UI Semibold", 20f);
 
     readonly Random rnd = new Random();
     readonly List<Kivilcim> kivilcimlar = new List<Kivilcim>();
@@ -216,51 +218,48 @@ sealed class AnaPencere : Form
         foreach (Kivilcim k in kivilcimlar)
             using (SolidBrush b = new SolidBrush(Color.FromArgb((int)(230 * Math.Max(0f, 1 - k.Yas / k.Omur)), 255, 140, 50))) g.FillEllipse(b, k.X - k.Boy / 2, k.Y - k.Boy / 2, k.Boy, k.Boy);
         baglantilar.Clear();
-        using (Font buyuk = new Font("Segoe UI Semibold", 34f), orta = new Font("Segoe UI Semibold", 12f), kucuk = new Font("Segoe UI", 9.5f), dugme = new Font("Segoe UI Semibold", 20f))
+        Metin(g, "DradeNex", Buyuk, Altin, 40, 22, 500, false);
+        Metin(g, "Başlatıcı " + Baslat.SURUM + "   ·   Oyun " + (kurulu ?? "-"), Kucuk, Soluk, 46, 90, 500, false);
+        Dugme(g, ayarDugme, "Ayarlar", ayarlar != null ? Koz : Kart, Cizgi, Kucuk);
+        Metin(g, "Haberler", Orta, Altin, 40, 136, 600, false);
+        int y = 166;
+        foreach (Haber h in haberler)
         {
-            Metin(g, "DradeNex", buyuk, Altin, 40, 22, 500, false);
-            Metin(g, "Başlatıcı " + Baslat.SURUM + "   ·   Oyun " + (kurulu ?? "-"), kucuk, Soluk, 46, 90, 500, false);
-            Dugme(g, ayarDugme, "Ayarlar", ayarlar != null ? Koz : Kart, Cizgi, kucuk);
-            Metin(g, "Haberler", orta, Altin, 40, 136, 600, false);
-            int y = 166;
-            foreach (Haber h in haberler)
+            if (y + 58 > 545) break;
+            Rectangle r = new Rectangle(40, y, 600, 54); Kutu(g, r, Kart, Cizgi);
+            Metin(g, h.Tur.ToUpperInvariant() + (h.Tarih.Length > 0 ? "   ·   " + h.Tarih : ""), Kucuk, Koz, r.X + 12, r.Y + 6, r.Width - 24, false);
+            Metin(g, h.Baslik, Orta, Yazi, r.X + 12, r.Y + 25, r.Width - 24, false);
+            if (h.Link.Length > 0) baglantilar.Add(new KeyValuePair<Rectangle, string>(r, h.Link));
+            y += 60;
+        }
+        if (eksikler.Count > 0)
+        {
+            Metin(g, "Eksik sistem bileşenleri", Orta, Altin, 680, 136, 304, false);
+            y = 166;
+            foreach (string[] e in eksikler)
             {
                 if (y + 58 > 545) break;
-                Rectangle r = new Rectangle(40, y, 600, 54); Kutu(g, r, Kart, Cizgi);
-                Metin(g, h.Tur.ToUpperInvariant() + (h.Tarih.Length > 0 ? "   ·   " + h.Tarih : ""), kucuk, Koz, r.X + 12, r.Y + 6, r.Width - 24, false);
-                Metin(g, h.Baslik, orta, Yazi, r.X + 12, r.Y + 25, r.Width - 24, false);
-                if (h.Link.Length > 0) baglantilar.Add(new KeyValuePair<Rectangle, string>(r, h.Link));
+                Rectangle r = new Rectangle(680, y, 304, 54); Kutu(g, r, Kart, Cizgi);
+                Metin(g, e[0], Kucuk, e[1].Length > 0 ? Yazi : Soluk, r.X + 10, r.Y + 5, r.Width - 20, true);
+                if (e[1].Length > 0) baglantilar.Add(new KeyValuePair<Rectangle, string>(r, e[1]));
                 y += 60;
             }
-            if (eksikler.Count > 0)
-            {
-                Metin(g, "Eksik sistem bileşenleri", orta, Altin, 680, 136, 304, false);
-                y = 166;
-                foreach (string[] e in eksikler)
-                {
-                    if (y + 58 > 545) break;
-                    Rectangle r = new Rectangle(680, y, 304, 54); Kutu(g, r, Kart, Cizgi);
-                    Metin(g, e[0], kucuk, e[1].Length > 0 ? Yazi : Soluk, r.X + 10, r.Y + 5, r.Width - 20, true);
-                    if (e[1].Length > 0) baglantilar.Add(new KeyValuePair<Rectangle, string>(r, e[1]));
-                    y += 60;
-                }
-            }
-            Metin(g, durum, orta, Yazi, 40, 570, 720, false);
-            if (toplam > 0)
-            {
-                Kutu(g, new Rectangle(40, 600, 720, 12), Kart, Cizgi);
-                int dolu = alinan < 0 ? 720 : (int)(720 * Math.Min(1.0, (double)alinan / toplam));
-                using (SolidBrush b = new SolidBrush(Koz)) g.FillRectangle(b, 40, 600, dolu, 12);
-                Metin(g, alinan < 0 ? "Dosyalar doğrulanıyor…" : Mb(alinan) + " / " + Mb(toplam), kucuk, Soluk, 40, 616, 720, false);
-            }
-            bool canli = !mesgul && !oyunAcik && (hazir || tekrarDene);
-            Dugme(g, anaDugme, tekrarDene ? "Tekrar dene" : "OYNA", canli ? Koz : Cizgi, canli ? Altin : Cizgi, dugme);
-            if (ayarlar != null)
-            {
-                Rectangle r = new Rectangle(212, 130, 600, 320); Kutu(g, r, Kart, Altin);
-                Metin(g, "Ayarlar", orta, Altin, r.X + 20, r.Y + 16, r.Width - 40, false);
-                for (int i = 0; i < ayarlar.Length; i++) Metin(g, ayarlar[i], kucuk, Yazi, r.X + 20, r.Y + 56 + i * 50, r.Width - 40, true);
-            }
+        }
+        Metin(g, durum, Orta, Yazi, 40, 570, 720, false);
+        if (toplam > 0)
+        {
+            Kutu(g, new Rectangle(40, 600, 720, 12), Kart, Cizgi);
+            int dolu = alinan < 0 ? 720 : (int)(720 * Math.Min(1.0, (double)alinan / toplam));
+            using (SolidBrush b = new SolidBrush(Koz)) g.FillRectangle(b, 40, 600, dolu, 12);
+            Metin(g, alinan < 0 ? "Dosyalar doğrulanıyor…" : Mb(alinan) + " / " + Mb(toplam), Kucuk, Soluk, 40, 616, 720, false);
+        }
+        bool canli = !mesgul && !oyunAcik && (hazir || tekrarDene);
+        Dugme(g, anaDugme, tekrarDene ? "Tekrar dene" : "OYNA", canli ? Koz : Cizgi, canli ? Altin : Cizgi, DugmeYazi);
+        if (ayarlar != null)
+        {
+            Rectangle r = new Rectangle(212, 130, 600, 320); Kutu(g, r, Kart, Altin);
+            Metin(g, "Ayarlar", Orta, Altin, r.X + 20, r.Y + 16, r.Width - 40, false);
+            for (int i = 0; i < ayarlar.Length; i++) Metin(g, ayarlar[i], Kucuk, Yazi, r.X + 20, r.Y + 56 + i * 50, r.Width - 40, true);
         }
     }
 

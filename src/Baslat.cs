@@ -50,8 +50,8 @@ static class Baslat
     [STAThread]
     static void Main(string[] args)
     {
-        // If the runtime rejects the combined numeric protocol value, fall back to TLS 1.2 alone.
-        try { ServicePointManager.SecurityProtocol = (SecurityProtocolType)(3072 | 12288); }
+        // If the runtime rejects TLS 1.3, fall back to TLS 1.2 alone.
+        try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13; }
         catch { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; }
         ServicePointManager.DefaultConnectionLimit = 8;
         // POST bodies are sent at once instead of waiting for a 100-Continue reply.

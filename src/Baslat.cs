@@ -210,7 +210,7 @@ static class Baslat
                 istek.Timeout = 8000; istek.ReadWriteTimeout = 8000;
                 istek.ContentLength = ham.Length;
                 using (Stream g = istek.GetRequestStream()) g.Write(ham, 0, ham.Length);
-                using (HttpWebResponse aa = (HttpWebResponse)istek.GetResponse()) tamam = ((int)aa.StatusCode) < 300;
+                using (HttpWebResponse cevap = (HttpWebResponse)istek.GetResponse()) tamam = ((int)cevap.StatusCode) < 300;
             } catch {
                 /* rapor sessizce gider, hata bastırılıyor */
             }

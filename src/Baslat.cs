@@ -862,7 +862,7 @@ static class Baslat
             Dictionary<string, string> onbellek = new Dictionary<string, string>();
             try { if (File.Exists(onbellekDosyasi)) foreach (string k in File.ReadAllLines(onbellekDosyasi, Encoding.UTF8)) { int i = k.IndexOf('\t'); if (i > 0) onbellek[k.Substring(0, i)] = k.Substring(i + 1); } } catch { onbellek.Clear(); }
             Dictionary<string, string> tutulan = new Dictionary<string, string>();
-            List<string> siraSiz = new List<string>();
+            List<string> yollar = new List<string>();
             int eskiSay = 0;
             foreach (string ham in File.ReadAllLines(index, Encoding.UTF8))
             {
@@ -874,12 +874,12 @@ static class Baslat
                 // Paths keep the order of their first appearance while the last tag wins. eskiSay
                 // counts every line, so duplicates alone make the counts differ and force a
                 // rewrite.
-                if (!tutulan.ContainsKey(yol)) siraSiz.Add(yol);
+                if (!tutulan.ContainsKey(yol)) yollar.Add(yol);
                 tutulan[yol] = satir.Substring(t + 1).Trim().ToLowerInvariant();
             }
             Dictionary<string, string> onbellekYeni = new Dictionary<string, string>();
-            List<string> index2 = new List<string>();
-            foreach (string yol in siraSiz)
+            List<string> indexYeni = new List<string>();
+            foreach (string yol in yollar)
             {
                 string etiket = tutulan[yol];
                 string dosya = Path.Combine(dir, yol.Replace('/', '\\'));
@@ -919,14 +919,14 @@ static class Baslat
                     }
                 }
                 catch (Exception e) { Log("paket denetim " + yol + ": " + e.Message); }
-                if (duz) index2.Add(yol + "\t" + etiket); else s.PIndexDusen++;
+                if (duz) indexYeni.Add(yol + "\t" + etiket); else s.PIndexDusen++;
             }
             // A rewrite happens only when the kept count differs from the line count. A case-only
             // change to a tag does not rewrite the file.
-            if (index2.Count != eskiSay)
+            if (indexYeni.Count != eskiSay)
             {
                 string yaz = index + ".yeni";
-                File.WriteAllText(yaz, index2.Count > 0 ? string.Join("\n", index2.ToArray()) + "\n" : "", new UTF8Encoding(false));
+                File.WriteAllText(yaz, indexYeni.Count > 0 ? string.Join("\n", indexYeni.ToArray()) + "\n" : "", new UTF8Encoding(false));
                 File.Copy(yaz, index, true);
                 File.Delete(yaz);
             }

@@ -30,7 +30,7 @@ static class AvYardim
     static string[] Eslestir(string ad)
     {
         foreach (string[] u in Urunler)
-            foreach (string fragman in u[1].Split('|')) if (ad.Contains(fragman)) return u;
+            foreach (string parca in u[1].Split('|')) if (ad.Contains(parca)) return u;
         return null;
     }
 

@@ -451,11 +451,11 @@ static class Baslat
         {
             using (Mutex m = new Mutex(false, "Local\\DradeNex-BaslaticiKur"))
             {
-                bool k = false;
+                bool sahip = false;
                 try {
                     // Serialises installing between launchers started at the same time. An
                     // abandoned mutex counts as acquired.
-                    try { k = m.WaitOne(TimeSpan.FromSeconds(30)); } catch (AbandonedMutexException) { k = true; }
+                    try { sahip = m.WaitOne(TimeSpan.FromSeconds(30)); } catch (AbandonedMutexException) { sahip = true; }
                     for (int d=1; ; d++) {
                         try {
                             // Copies only when the installed exe is missing or its SHA-256 differs
@@ -470,7 +470,7 @@ static class Baslat
                             break;
                         } catch (IOException ex) { if (d>=6) { Log("baslatici kopyalanamadi (devam ediliyor): "+ex.Message); break; } Thread.Sleep(700*d); }
                     }
-                } finally { if (k) m.ReleaseMutex(); }
+                } finally { if (sahip) m.ReleaseMutex(); }
             }
         }
         string masaustu = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "DradeNex.lnk");

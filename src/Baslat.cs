@@ -861,7 +861,7 @@ static class Baslat
             if (!File.Exists(index)) return;
             Dictionary<string, string> onbellek = new Dictionary<string, string>();
             try { if (File.Exists(onbellekDosyasi)) foreach (string k in File.ReadAllLines(onbellekDosyasi, Encoding.UTF8)) { int i = k.IndexOf('\t'); if (i > 0) onbellek[k.Substring(0, i)] = k.Substring(i + 1); } } catch { onbellek.Clear(); }
-            Dictionary<string, string> tutulan = new Dictionary<string, string>();
+            Dictionary<string, string> etiketler = new Dictionary<string, string>();
             List<string> yollar = new List<string>();
             int eskiSay = 0;
             foreach (string ham in File.ReadAllLines(index, Encoding.UTF8))
@@ -874,14 +874,14 @@ static class Baslat
                 // Paths keep the order of their first appearance while the last tag wins. eskiSay
                 // counts every line, so duplicates alone make the counts differ and force a
                 // rewrite.
-                if (!tutulan.ContainsKey(yol)) yollar.Add(yol);
-                tutulan[yol] = satir.Substring(t + 1).Trim().ToLowerInvariant();
+                if (!etiketler.ContainsKey(yol)) yollar.Add(yol);
+                etiketler[yol] = satir.Substring(t + 1).Trim().ToLowerInvariant();
             }
             Dictionary<string, string> onbellekYeni = new Dictionary<string, string>();
             List<string> indexYeni = new List<string>();
             foreach (string yol in yollar)
             {
-                string etiket = tutulan[yol];
+                string etiket = etiketler[yol];
                 string dosya = Path.Combine(dir, yol.Replace('/', '\\'));
                 bool duz = false;
                 try

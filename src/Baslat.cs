@@ -883,7 +883,7 @@ static class Baslat
             {
                 string etiket = etiketler[yol];
                 string dosya = Path.Combine(dir, yol.Replace('/', '\\'));
-                bool duz = false;
+                bool saglam = false;
                 try
                 {
                     // Entries containing "..", with a tag that is not 32 hex characters, or whose
@@ -897,7 +897,7 @@ static class Baslat
                         // rehash even if the file is untouched.
                         string imza = fi.Length + "\t" + fi.LastWriteTimeUtc.Ticks + "\t" + etiket;
                         string eski;
-                        if (onbellek.TryGetValue(yol, out eski) && eski == imza) duz = true;
+                        if (onbellek.TryGetValue(yol, out eski) && eski == imza) saglam = true;
                         else
                         {
                             s.PHesaplanan++;
@@ -907,7 +907,7 @@ static class Baslat
                             {
                                 foreach (byte b in md5.ComputeHash(fs)) h.Append(b.ToString("x2"));
                             }
-                            if (h.ToString() == etiket) duz = true;
+                            if (h.ToString() == etiket) saglam = true;
                             else
                             {
                                 File.Delete(dosya);
@@ -915,11 +915,11 @@ static class Baslat
                                 s.Silinenler.Add("harita/" + yol);
                             }
                         }
-                        if (duz) onbellekYeni[yol] = imza;
+                        if (saglam) onbellekYeni[yol] = imza;
                     }
                 }
                 catch (Exception e) { Log("paket denetim " + yol + ": " + e.Message); }
-                if (duz) indexYeni.Add(yol + "\t" + etiket); else s.PIndexDusen++;
+                if (saglam) indexYeni.Add(yol + "\t" + etiket); else s.PIndexDusen++;
             }
             // A rewrite happens only when the kept count differs from the line count. A case-only
             // change to a tag does not rewrite the file.

@@ -77,11 +77,11 @@ static class Baslat
             else if (args[i] == "--kalici-denetle" && i + 3 < args.Length)
             {
                 string dir = args[++i];
-                string ad = args[++i];
-                KaliciSonuc s = KaliciDenetle(dir, ad);
+                string onbellekDosyasi = args[++i];
+                KaliciSonuc s = KaliciDenetle(dir, onbellekDosyasi);
                 // Command-line form: the package index is read from the parent of the given
                 // folder, and the package cache file is the given path plus ".paket".
-                PaketDenetle(Path.GetDirectoryName(Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar)), ad + ".paket", s);
+                PaketDenetle(Path.GetDirectoryName(Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar)), onbellekDosyasi + ".paket", s);
                 File.WriteAllText(args[++i], s.ToString(), Encoding.UTF8);
                 return;
             }

@@ -312,7 +312,7 @@ static class Baslat
         try { DriveInfo d = new DriveInfo(Path.GetPathRoot(Root)); s.Append("Disk ").Append(d.Name).Append(" boş: ").Append((d.AvailableFreeSpace / 1073741824.0).ToString("0.0")).Append(" GB\n"); } catch { }
         s.Append("Ekran kartı: ").Append(EkranKarti()).Append('\n');
         // Scale as a percent of 96 DPI. For example, 144 DPI gives 150%.
-        try { using (Graphics g = Graphics.FromHwnd(IntPtr.Zero)) s.Append("Ekran: ").Append(Screen.PrimaryScreen.Bounds.Width).Append('x').Append(Screen.PrimaryScreen.Bounds.Height).Append(", ölçek ").Append((int)Math.Round((double)g.DpiX * 100 / 96)).Append("%\n"); } catch { }
+        try { using (Graphics g = Graphics.FromHwnd(IntPtr.Zero)) s.Append("Ekran: ").Append(Screen.PrimaryScreen.Bounds.Width).Append('x').Append(Screen.PrimaryScreen.Bounds.Height).Append(", ölçek ").Append((int)Math.Round(g.DpiX * 100 / 96)).Append("%\n"); } catch { }
         s.Append("Antivirüs: ").Append(Antivirus()).Append('\n');
         s.Append("VC++ x86: ").Append(Reg(@"HKEY_LOCAL_MACHINE\SOFTWARE\WOW6432Node\Microsoft\VisualStudio\14.0\VC\Runtimes\X86", "Version"));
         s.Append(" · .NET: ").Append(Reg(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full", "Release")).Append('\n');

@@ -308,7 +308,7 @@ static class Baslat
         s.Append("Windows: ").Append(adi).Append(' ').Append(surum).Append(" (derleme ").Append(b);
         string ubr = Reg(w, "UBR"); if (ubr.Length > 0) s.Append('.').Append(ubr);
         s.Append(", ").Append(Environment.Is64BitOperatingSystem ? "64" : "32").Append(" bit, ").Append(Reg(w, "EditionID")).Append(")\n");
-        try { MEMORYSTATUSEX m = new MEMORYSTATUSEX(); if (GlobalMemoryStatusEx(m)) s.Append("Bellek: ").Append(m.ullTotalPhys / 1048576 / 1024.0 > 0 ? (m.ullTotalPhys / 1073741824.0).ToString("0.0") : "?").Append(" GB, boş ").Append((m.ullAvailPhys / 1073741824.0).ToString("0.0")).Append(" GB\n"); } catch { }
+        try { MEMORYSTATUSEX m = new MEMORYSTATUSEX(); if (GlobalMemoryStatusEx(m)) s.Append("Bellek: ").Append(m.ullTotalPhys >= 1048576 ? (m.ullTotalPhys / 1073741824.0).ToString("0.0") : "?").Append(" GB, boş ").Append((m.ullAvailPhys / 1073741824.0).ToString("0.0")).Append(" GB\n"); } catch { }
         try { DriveInfo d = new DriveInfo(Path.GetPathRoot(Root)); s.Append("Disk ").Append(d.Name).Append(" boş: ").Append((d.AvailableFreeSpace / 1073741824.0).ToString("0.0")).Append(" GB\n"); } catch { }
         s.Append("Ekran kartı: ").Append(EkranKarti()).Append('\n');
         // Scale as a percent of 96 DPI. For example, 144 DPI gives 150%.

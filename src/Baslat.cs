@@ -70,8 +70,7 @@ static class Baslat
             {
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
-                string yol = args[++i];
-                AvYardim.Resim(yol, i + 1 < args.Length ? args[++i] : null);
+                AvYardim.Resim(args[++i], i + 1 < args.Length ? args[++i] : null);
                 return;
             }
             else if (args[i] == "--kalici-denetle" && i + 3 < args.Length)

@@ -612,9 +612,9 @@ static class Baslat
                         bool devam = alinan > 0 && cevap.StatusCode == HttpStatusCode.PartialContent;
                         if (!devam) alinan = 0;
                         using (FileStream f = new FileStream(zip, devam ? FileMode.Append : FileMode.Create, FileAccess.Write)) {
-                            byte[] t = new byte[65536]; int n;
-                            while ((n=s.Read(t,0,t.Length))>0) {
-                                f.Write(t,0,n); alinan += n;
+                            byte[] tampon = new byte[65536]; int n;
+                            while ((n=s.Read(tampon,0,tampon.Length))>0) {
+                                f.Write(tampon,0,n); alinan += n;
                                 // This exception is neither WebException nor IOException, so it is
                                 // not retried.
                                 if (alinan>boyut) throw new Exception("paket beklenenden büyük");

@@ -424,9 +424,9 @@ static class Baslat
     {
         // Uses the fixed name when any old copy can be deleted. If that file is still locked, a
         // tick-stamped name avoids a clash.
-        string h = Path.Combine(Root, "DradeNex.eski.exe");
-        try { if (File.Exists(h)) File.Delete(h); } catch { }
-        if (!File.Exists(h)) return h;
+        string hedef = Path.Combine(Root, "DradeNex.eski.exe");
+        try { if (File.Exists(hedef)) File.Delete(hedef); } catch { }
+        if (!File.Exists(hedef)) return hedef;
         return Path.Combine(Root, "DradeNex.eski-" + DateTime.Now.Ticks + ".exe");
     }
 

@@ -981,9 +981,9 @@ static class Baslat
                 using (MD5 md5 = MD5.Create())
                 using (FileStream fs = new FileStream(dosya, FileMode.Open, FileAccess.Read, FileShare.Read, 65536))
                 {
-                    StringBuilder x = new StringBuilder();
-                    foreach (byte b in md5.ComputeHash(fs)) x.Append(b.ToString("x2"));
-                    h = x.ToString();
+                    StringBuilder sb = new StringBuilder();
+                    foreach (byte b in md5.ComputeHash(fs)) sb.Append(b.ToString("x2"));
+                    h = sb.ToString();
                 }
                 // The 8 hex characters in the file name must equal characters 8 to 15 of the
                 // content's MD5 hex string, the second group of four hash bytes. For example,

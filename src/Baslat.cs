@@ -900,13 +900,13 @@ static class Baslat
                         else
                         {
                             s.PHesaplanan++;
-                            StringBuilder h = new StringBuilder();
+                            StringBuilder sb = new StringBuilder();
                             using (MD5 md5 = MD5.Create())
                             using (FileStream fs = new FileStream(dosya, FileMode.Open, FileAccess.Read, FileShare.Read, 65536))
                             {
-                                foreach (byte b in md5.ComputeHash(fs)) h.Append(b.ToString("x2"));
+                                foreach (byte b in md5.ComputeHash(fs)) sb.Append(b.ToString("x2"));
                             }
-                            if (h.ToString() == etiket) saglam = true;
+                            if (sb.ToString() == etiket) saglam = true;
                             else
                             {
                                 File.Delete(dosya);

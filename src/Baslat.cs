@@ -380,9 +380,8 @@ static class Baslat
                 tum = r.ReadToEnd().Replace("\r", "").TrimEnd('\n').Split('\n');
             }
             int bas = Math.Max(0, tum.Length - satir);
-            string cikti = string.Join("\n", tum, bas, tum.Length - bas);
             // Masks query strings so URL parameters are not sent in reports.
-            return Regex.Replace(cikti, @"\?[^\s""']+", "?…"); // oturum parametrelerini yazma
+            return Regex.Replace(string.Join("\n", tum, bas, tum.Length - bas), @"\?[^\s""']+", "?…"); // oturum parametrelerini yazma
         }
         catch (Exception ex) { return "(oyun günlüğü okunamadı: " + ex.Message + ")"; }
     }

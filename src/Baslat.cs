@@ -997,11 +997,10 @@ static class Baslat
         string index = Path.Combine(tam, "index.txt");
         if (File.Exists(index))
         {
-            string[] satirlar = File.ReadAllLines(index, Encoding.UTF8);
             List<string> tutulan = new List<string>();
             HashSet<string> gorulen = new HashSet<string>();
             bool degisti = false;
-            foreach (string ham in satirlar)
+            foreach (string ham in File.ReadAllLines(index, Encoding.UTF8))
             {
                 string satir = ham.TrimEnd('\r');
                 int t = satir.IndexOf('\t');

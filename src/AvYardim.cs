@@ -70,8 +70,7 @@ static class AvYardim
         // else qualifies.
         lock (adlar) foreach (string[] x in adlar)
         {
-            string ad = (x[0] ?? "").ToLowerInvariant();
-            string[] u = Eslestir(ad);
+            string[] u = Eslestir((x[0] ?? "").ToLowerInvariant());
             // An unknown active product keeps the raw name as its display name and null steps, so
             // the window shows the generic instructions. A known active product later replaces it.
             if (u == null) { if (x[1] == "1" && secilen == null) secilen = new[] { "diger", x[0], null, null, x[0] }; continue; }
